@@ -196,7 +196,7 @@ namespace DoctrineMod
                 // hit sound and bit 2 plays the healing one. When both bits are set (code 3), the
                 // volume drops from 0.65 to 0.46 so the two sounds together are not louder.
                 int code = Mathf.RoundToInt(data.genericFloat);
-                DoctrineAudio.Play(data.genericBool ? DoctrineSound.Infused : DoctrineSound.Wand, travel);
+                DoctrineAudio.Play(data.genericBool ? DoctrineSound.InfusedShot : DoctrineSound.Primary, travel);
                 float sound = code == 3 ? .46f : .65f;
                 if ((code & 1) != 0) WeaponAudio.Play(data.genericBool, false, travel, sound);
                 if ((code & 2) != 0) WeaponAudio.Play(data.genericBool, true, travel, sound);

@@ -60,7 +60,7 @@ namespace DoctrineMod
             return model.InverseTransformPoint(bones[bone].position);
         }
 
-        internal void Shape(Mesh primitive, Vector3 center, Vector3 scale, Quaternion rotation, int bone, int material)
+        internal void Shape(Mesh primitive, Vector3 center, Vector3 scale, Quaternion rotation, int bone, int material = 0)
         {
             int start = vertices.Count;
             Vector3[] source = primitive.vertices;
@@ -83,7 +83,7 @@ namespace DoctrineMod
             }
         }
 
-        internal void Segment(Vector3 from, Vector3 to, float width, int bone, int material)
+        internal void Segment(Vector3 from, Vector3 to, float width, int bone, int material = 0)
         {
             GameObject cylinder = GameObject.CreatePrimitive(PrimitiveType.Cylinder);
             // Unity's cylinder primitive is two units tall, so half the segment length as Y scale
