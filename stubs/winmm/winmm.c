@@ -45,8 +45,10 @@ static void *play(void *arg) {
             }
             h->flags = (h->flags & ~INQUEUE) | DONE;
         }
+        /* Sleep until the next buffer is due, at most 5 ms (so a new write or a close is seen). */
+        uint64_t wait = d->head && d->head->reserved - t < 5000000u ? d->head->reserved - t : 5000000u;
         pthread_mutex_unlock(&d->lock);
-        usleep(1000);
+        usleep((useconds_t)(wait / 1000 + 1));
     }
     return NULL;
 }
