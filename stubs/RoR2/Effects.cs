@@ -129,11 +129,17 @@ namespace RoR2.UI
         public RawImage[] remapSprites;
     }
 
-    // Shows the first live boss group.
+    // Shows the first live boss group; its fill bar is a child image.
     public class HUDBossHealthBarController : MonoBehaviour
     {
         [SerializeField] private Image fillRectImage;
         private BossGroup currentBossGroup;
+
+        void Awake()
+        {
+            fillRectImage = new GameObject("FillRect", typeof(RectTransform)).AddComponent<Image>();
+            fillRectImage.transform.SetParent(transform, false);
+        }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void LateUpdate()

@@ -267,6 +267,48 @@ namespace RoR2
             return display;
         }
 
+        // Makes the body's master a boss of the run's boss group; the first one also brings up the HUD's boss bar.
+        public static void MakeBoss(CharacterBody body)
+        {
+            body.master.isBoss = true;
+            var group = Run.instance.GetComponent<BossGroup>();
+            if (!group)
+            {
+                group = Run.instance.gameObject.AddComponent<BossGroup>();
+                group.combatSquad = Run.instance.gameObject.AddComponent<CombatSquad>();
+                new GameObject("HUD").AddComponent<UI.HUDBossHealthBarController>().transform.SetParent(Run.instance.transform, false);
+            }
+            group.combatSquad.AddMember(body.master);
+        }
+
+        // The network between peers. What the local player's body sends (each state its machines enter, written by
+        // OnSerialize) waits here until Deliver hands it to that body's copy on another peer: each state is built,
+        // read back with OnDeserialize and set on the copy's machine of the same index. Tests play the peers in turn
+        // (NetworkServer.active on the server, false on a client).
+        static readonly List<(int machine, Type state, byte[] bytes)> sent = new List<(int, Type, byte[])>();
+
+        internal static void Send(EntityStateMachine machine, EntityStates.EntityState state)
+        {
+            var network = machine.GetComponent<NetworkStateMachine>();
+            int index = network ? Array.IndexOf(network.stateMachines, machine) : -1;
+            if (index < 0) return;
+            var writer = new NetworkWriter();
+            state.OnSerialize(writer);
+            sent.Add((index, state.GetType(), writer.ToArray()));
+        }
+
+        public static void Deliver(CharacterBody copy)
+        {
+            var machines = copy.GetComponent<NetworkStateMachine>().stateMachines;
+            foreach (var (machine, type, bytes) in sent)
+            {
+                var state = (EntityStates.EntityState)Activator.CreateInstance(type);
+                state.OnDeserialize(new NetworkReader(bytes));
+                machines[machine].SetState(state);
+            }
+            sent.Clear();
+        }
+
         public static void EndRun()
         {
             foreach (var body in new List<CharacterBody>(CharacterBody.readOnlyInstancesList)) UnityEngine.Object.Destroy(body.gameObject);
@@ -301,6 +343,7 @@ namespace RoR2
             Util.Reseed();
             input = new PlayerInput();
             localPlayer = null;
+            sent.Clear();
         }
     }
 }

@@ -228,6 +228,8 @@ namespace RoR2
             state?.OnExit();
             state = newState;
             newState.OnEnter();
+            // A machine of an authority body sends the state it entered to the other peers.
+            if (Util.HasEffectiveAuthority(gameObject)) StandInGame.Send(this, newState);
         }
     }
 
