@@ -17,15 +17,13 @@ public class MomentumTests : World
     float Contact(CharacterBody body) => reports.Where(r => r.victimBody == body && r.damageInfo.procCoefficient == .3f).Sum(r => r.damageInfo.damage);
     bool Burning(CharacterBody body) => body.GetComponent<DotController>() is DotController dot && dot.HasDotActive(DotController.DotIndex.Burn);
 
-    // Presses utility for one fixed step, then runs frames until the dash ends; returns its length in seconds.
-    float DashToEnd(float pressedFor = .02f)
+    // Presses utility for one fixed step, then runs frames until the dash ends.
+    void DashToEnd()
     {
         Input.utility = true;
-        StandInEngine.Advance(pressedFor);
+        StandInEngine.Advance(.02f);
         Input.utility = false;
-        float start = Time.time;
         while (Dashing) StandInEngine.Step();
-        return Time.time - start;
     }
 
     // 5 × 7 m/s = 35 m/s for 1.9 s = 66.5 m, then 40% of 35 m/s kept with gravity back on.
@@ -162,14 +160,14 @@ public class MomentumTests : World
         StartRun();
         Input.utility = true;
         StandInEngine.Advance(.5f);
-        var images = Object.FindObjectsOfType<Afterimage>().OrderBy(a => a.GetComponentInChildren<MeshRenderer>().transform.position.z).ToArray();
+        var images = Object.FindObjectsOfType<Afterimage>().Select(a => a.GetComponentInChildren<MeshRenderer>()).OrderBy(r => r.transform.position.z).ToArray();
         Assert.Equal(2, images.Length);
-        float gap = images[1].GetComponentInChildren<MeshRenderer>().transform.position.z - images[0].GetComponentInChildren<MeshRenderer>().transform.position.z;
-        Assert.InRange(gap, 35f * .21f - .7f, 35f * .21f + .7f);
+        // 0.21 s apart at 35 m/s, within one 0.02 s fixed step; the older copy is fainter.
+        Assert.InRange(images[1].transform.position.z - images[0].transform.position.z, 35f * .21f - .7f, 35f * .21f + .7f);
         var block = new MaterialPropertyBlock();
-        float Alpha(Afterimage image) { image.GetComponentInChildren<MeshRenderer>().GetPropertyBlock(block); return block.GetColor("_Color").a; }
+        float Alpha(MeshRenderer image) { image.GetPropertyBlock(block); return block.GetColor("_Color").a; }
         Assert.True(Alpha(images[0]) < Alpha(images[1]));
-        Assert.True(images[0].GetComponentInChildren<MeshFilter>().sharedMesh.vertexCount > 0);
+        Assert.True(images[0].GetComponent<MeshFilter>().sharedMesh.vertexCount > 0);
         Input.utility = false;
         while (Dashing) StandInEngine.Step();
         StandInEngine.Advance(.5f);

@@ -38,6 +38,7 @@ public class RunTests : World
     }
 
     static string[] Texts() => StandInEngine.Drawn.Where(d => d.text != null).Select(d => d.text).ToArray();
+    static int PinkPips() => StandInEngine.Drawn.Count(d => d.rect.width == 19 && d.rect.height == 7 && d.color.g == .08f);
 
     [Fact]
     public void HudShowsChargesBelowTheCrosshairAndTheRechargeWhenOneIsMissing()
@@ -46,9 +47,11 @@ public class RunTests : World
         // Two 19 px pips 6 px apart, 58 px below the centre; the count 9 px under them.
         Assert.Contains(StandInEngine.Drawn, d => d.text == "2 / 2" && d.rect.Equals(new Rect(938, 607, 44, 15)));
         Assert.Equal(new[] { "2 / 2" }, Texts());
+        Assert.Equal(2, PinkPips());
         player.skillLocator.secondary.DeductStock(1);
         StandInEngine.Advance(2f);
         Assert.Equal(new[] { "1 / 2", "6.0s" }, Texts());
+        Assert.Equal(1, PinkPips());
         // The recharge bar is a quarter full after 2 of 8 seconds.
         Assert.Contains(StandInEngine.Drawn, d => d.rect.x == 920 && d.rect.y == 625 && Mathf.Abs(d.rect.width - 20) < .01f);
         player.healthComponent.TakeDamage(new DamageInfo { damage = 1000f });
