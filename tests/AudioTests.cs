@@ -45,6 +45,7 @@ public class AudioTests : World
 
     public override void Dispose()
     {
+        foreach (var voice in UnityEngine.Object.FindObjectsOfType<LocalVoice>()) UnityEngine.Object.DestroyImmediate(voice.gameObject);
         base.Dispose();
         unsetenv("DOCTRINE_AUDIO_OUT");
         typeof(LocalVoice).GetField("pcm", Hidden).SetValue(null, null);
@@ -177,8 +178,8 @@ public class AudioTests : World
     {
         Load();
         MarkClips();
-        StartRun();
         if (setting == "EnableSkillSounds") Plugin.EnableAudio.Value = false; else Plugin.AudioVolume.Value = 0f;
+        StartRun();
         var enemy = Spawn(TeamIndex.Monster, new Vector3(0, 1, 20));
         StandInGame.AimAt(enemy.corePosition);
         Press(() => Input.primary = true);
@@ -199,6 +200,7 @@ public class AudioTests : World
         StartRun();
         var target = Spawn(atAlly ? TeamIndex.Player : TeamIndex.Monster, new Vector3(0, 1, 20));
         if (atAlly) target.healthComponent.TakeDamage(new DamageInfo { damage = 60f, position = target.corePosition });
+        StandInEngine.Advance(.1f);
         StandInGame.AimAt(target.corePosition);
         Press(() => { if (infused) { Input.secondary = true; StandInEngine.Advance(.2f); } Input.primary = true; });
         Assert.Equal(Out(clip * .65 * .975), Peak(2), 1.0);
