@@ -43,7 +43,8 @@ static class Program
         player.transform.position = new Vector3(0, 1, 0);
         Use("Momentum through the enemy", enemy, () => StandInGame.input.utility = true, 2.5f);
         player.transform.position = new Vector3(0, 1, 0);
-        Use("Deliverance at the enemy", enemy, () => { StandInGame.input.special = true; StandInEngine.Advance(.3f); StandInGame.input.special = false; }, 7.5f);
+        // The ultimate's voice plays through the audio device in real time while the frames wait.
+        Use("Deliverance at the enemy", enemy, () => { StandInGame.input.special = true; StandInEngine.Advance(.3f); StandInGame.input.special = false; StandInEngine.Advance(.1f); System.Threading.Thread.Sleep(700); }, 7.5f);
         Use("Drones on the ally", ally, () => StandInGame.input.equipment = true, 3f);
 
         foreach (var (name, body) in new[] { ("Doctrine", player), ("Enemy", enemy), ("Ally", ally) })

@@ -310,7 +310,7 @@ namespace RoR2
 
     public class SkinDefParams : ScriptableObject
     {
-        public struct GameObjectActivation { public GameObject gameObject; public bool shouldActivate; }
+        public struct GameObjectActivation { }
         public struct MeshReplacement { public Renderer renderer; public Mesh mesh; }
         public CharacterModel.RendererInfo[] rendererInfos = Array.Empty<CharacterModel.RendererInfo>();
         public GameObjectActivation[] gameObjectActivations = Array.Empty<GameObjectActivation>();

@@ -186,7 +186,6 @@ namespace RoR2
     public static class BodyCatalog
     {
         public static GameObject[] bodyPrefabs { get; internal set; } = Array.Empty<GameObject>();
-        public static GameObject FindBodyPrefab(string bodyName) => bodyPrefabs.FirstOrDefault(b => b.name == bodyName);
     }
 
     public static class SurvivorCatalog

@@ -309,13 +309,6 @@ namespace RoR2
             sent.Clear();
         }
 
-        public static void EndRun()
-        {
-            foreach (var body in new List<CharacterBody>(CharacterBody.readOnlyInstancesList)) UnityEngine.Object.Destroy(body.gameObject);
-            if (Run.instance) UnityEngine.Object.Destroy(Run.instance.gameObject);
-            localPlayer = null;
-        }
-
         static CharacterMaster NewMaster(GameObject bodyPrefab, TeamIndex team, bool player)
         {
             var go = new GameObject(bodyPrefab.name + "Master");

@@ -85,7 +85,6 @@ namespace UnityEngine
         public int numCapVertices { get; set; }
         public int positionCount { get => points.Length; set => Array.Resize(ref points, Math.Max(0, value)); }
         public void SetPosition(int index, Vector3 position) { if (index >= 0 && index < points.Length) points[index] = position; }
-        public Vector3 GetPosition(int index) => points[index];
         public void SetPositions(Vector3[] positions) => Array.Copy(positions, points, Math.Min(positions.Length, points.Length));
     }
 
