@@ -127,6 +127,7 @@ public class DroneTests : World
         var pickup = new GameObject("Pickup").AddComponent<GenericPickupController>();
         pickup.equipmentIndex = Other;
         Assert.Equal(taken >= 0, pickup.AttemptGrant(body));
+        Assert.Equal(taken >= 0, pickup.notified);
         StandInEngine.Step();
         Assert.Equal(taken < 0, (bool)pickup);
         if (taken >= 0) Assert.Equal(Other, Slot(body.inventory, (uint)taken));

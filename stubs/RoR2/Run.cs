@@ -160,12 +160,15 @@ namespace RoR2
     {
         public EquipmentIndex equipmentIndex = EquipmentIndex.None;
         public float waitStartTime { get; private set; } = float.NegativeInfinity;
+        // Whether the grant showed the pickup notification.
+        public bool notified { get; private set; }
         public void StartWaitTime() => waitStartTime = Time.time;
 
         public bool AttemptGrant(CharacterBody body)
         {
             var context = new PickupDef.GrantContext { body = body, controller = this };
             EquipmentDef.AttemptGrant(ref context);
+            notified = context.shouldNotify;
             if (context.shouldDestroy) UnityEngine.Object.Destroy(gameObject);
             return context.shouldDestroy;
         }
