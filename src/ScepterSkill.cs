@@ -238,7 +238,10 @@ namespace DoctrineMod
             DoctrineAudio.PlayUltimateVoice(characterBody.corePosition);
             DoctrinePose.Play(characterBody, DoctrineGesture.Ultimate, .9f, castRay.direction);
             if (NetworkServer.active) {
-                Vector3 flat = castRay.direction.normalized;
+                // The swarm travels level: the aim is flattened to the horizontal plane, and a
+                // straight vertical aim, which has no heading, falls back to world forward.
+                Vector3 flat = castRay.direction; flat.y = 0;
+                flat = flat.sqrMagnitude > .001f ? flat.normalized : Vector3.forward;
                 Vector3 position = Combat.DeliverancePosition(castRay);
                 // The swarm is created, initialised and activated before NetworkServer.Spawn so
                 // clients receive its set-up state.

@@ -143,6 +143,22 @@ public class DeliveranceTests : World
         Assert.True(swarm.transform.position.z < 7.75f - .65f - 2f);
     }
 
+    [Theory]
+    [InlineData(1f)]
+    [InlineData(0f)]
+    public void SwarmTravelsLevelWhenTheAimIsPitchedOrStraightUp(float forward)
+    {
+        StartRun();
+        Cast(new Vector3(0, 1, forward));
+        var swarm = Assert.Single(All<Swarm>());
+        float height = swarm.transform.position.y;
+        StandInEngine.Advance(1f);
+        // A pitched aim keeps its heading alone; straight up has none, and the swarm goes world forward.
+        Assert.Equal(0f, swarm.direction.y, 3);
+        Assert.Equal(1f, swarm.direction.z, 3);
+        Assert.Equal(height, swarm.transform.position.y, 3);
+    }
+
     [Fact]
     public void SwarmSuppressesTheBossItHurtsAndTheBossBarShowsTheLoss()
     {
