@@ -1,473 +1,193 @@
-using System;
-using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Runtime.InteropServices;
-using HarmonyLib;
-using RoR2;
+using System.Reflection.Emit;
+using BepInEx;
+using BepInEx.Configuration;
 using UnityEngine;
 using UnityEngine.Networking;
-using UnityEngine.Rendering;
+using RoR2;
+using RoR2.ContentManagement;
+using HarmonyLib;
+
 namespace DoctrineMod
 {
-    public sealed class SoftGlow : MonoBehaviour
+    [BepInPlugin(GUID, "Doctrine / 血律", VERSION)]
+    [BepInDependency("com.bepis.r2api.language", BepInDependency.DependencyFlags.HardDependency)]
+    [BepInDependency("com.bepis.r2api.prefab", BepInDependency.DependencyFlags.HardDependency)]
+    public sealed class Plugin : BaseUnityPlugin
     {
-        public Color color; public Vector2 size; public float opacity = 1f;
-        private static Mesh quad; private static Material disk, halo, smoke;
-        private static Texture2D diskTexture, haloTexture;
-        private MeshRenderer meshRenderer; private MaterialPropertyBlock block;
-        public static SoftGlow Create(Transform parent, Color tint, Vector2 dimensions, bool ring)
-        {
-            EnsureAssets(); var obj = new GameObject(ring ? "DoctrineSoftHalo" : "DoctrineSoftGlow");
-            obj.transform.SetParent(parent, false); obj.AddComponent<MeshFilter>().sharedMesh = quad;
-            var renderer = obj.AddComponent<MeshRenderer>(); renderer.sharedMaterial = ring ? halo : disk;
-            renderer.shadowCastingMode = ShadowCastingMode.Off; renderer.receiveShadows = false;
-            var component = obj.AddComponent<SoftGlow>(); component.meshRenderer = renderer; component.block = new MaterialPropertyBlock();
-            component.color = tint; component.size = dimensions; return component;
-        }
-        internal static SoftGlow Mist(Transform parent)
-        {
-            var mist = Create(parent, new Color(0.24f, 0.055f, 0.34f, 0.85f), new Vector2(1.2f, 1.5f), false);
-            if (!smoke)
-            {
-                smoke = new Material(disk) { name = "DoctrinePurpleMist" };
-                // The mist copies the glow material but blends with one minus source alpha, so it
-                // darkens behind it like haze instead of brightening.
-                smoke.SetFloat("_DstBlend", (float)BlendMode.OneMinusSrcAlpha);
-            }
-            mist.meshRenderer.sharedMaterial = smoke;
-            return mist;
-        }
-        private static void EnsureAssets()
-        {
-            if (quad) return;
-            quad = new Mesh { name = "DoctrineGlowQuad" };
-            quad.vertices = new[] { new Vector3(-.5f,-.5f,0), new Vector3(.5f,-.5f,0), new Vector3(.5f,.5f,0), new Vector3(-.5f,.5f,0) };
-            quad.uv = new[] { Vector2.zero, Vector2.right, Vector2.one, Vector2.up };
-            quad.triangles = new[] { 0,2,1, 0,3,2 };
-            quad.colors = new Color[4] { Color.white,Color.white,Color.white,Color.white }; quad.RecalculateBounds();
-            diskTexture = Texture(false); haloTexture = Texture(true);
-            disk = new Material(DoctrineVFX.Material(Color.white)) { name = "DoctrineRadialGlow" };
-            disk.mainTexture = diskTexture;
-            halo = new Material(disk) { name = "DoctrineRadialHalo" }; halo.mainTexture = haloTexture;
-        }
-        private static Texture2D Texture(bool ring)
-        {
-            var texture = new Texture2D(64,64,TextureFormat.RGBA32,false) { wrapMode = TextureWrapMode.Clamp, filterMode = FilterMode.Bilinear };
-            for(int y=0;y<64;y++) for(int x=0;x<64;x++) {
-                // The radius is normalized so the texel centres at the edge sit at 1. Centre 31.5
-                // is halfway between the middle texels of the 64-wide texture.
-                float radius = new Vector2((x-31.5f)/31.5f,(y-31.5f)/31.5f).magnitude;
-                // The ring peaks at radius 0.64 with a Gaussian width of 0.18, and is forced to
-                // zero over the last 1/8 before the edge. The disk falls off as (1 − r)^2.3.
-                float alpha = ring ? Mathf.Exp(-Mathf.Pow((radius-.64f)/.18f,2)) * Mathf.Clamp01((1-radius)*8f)
-                    : Mathf.Pow(Mathf.Clamp01(1-radius),2.3f);
-                texture.SetPixel(x,y,new Color(1,1,1,alpha));
-            }
-            texture.Apply(false,true); return texture;
-        }
-        private void LateUpdate()
-        {
-            transform.localScale = new Vector3(size.x, size.y, 1f);
-            // Global VFX scale is clamped to 0–2 and only changes alpha, not size.
-            var shaded = color; shaded.a *= opacity * Mathf.Clamp(Plugin.VFXScale.Value, 0f, 2f);
-            block.SetColor("_TintColor", shaded); block.SetColor("_Color", shaded);
-            meshRenderer.SetPropertyBlock(block);
-        }
-        private void OnWillRenderObject()
-        { if (Camera.current) transform.rotation = Camera.current.transform.rotation; }
-        internal static void Dispose()
-        {
-            if(quad) Destroy(quad); if(disk) Destroy(disk); if(halo) Destroy(halo); if(smoke) Destroy(smoke);
-            if(diskTexture) Destroy(diskTexture); if(haloTexture) Destroy(haloTexture);
-        }
-    }
+        public const string GUID = "community.overwatch.doctrine";
+        public const string VERSION = "1.0.1";
+        internal static Plugin Instance;
+        internal static ConfigEntry<float> ScepterDamage, InfusedDamage, HealCoefficient, DroneHeal, DroneSpeed, Suppression, EliteSuppression, BossSuppression, SwarmSpeed, SwarmCastRange, SwarmRadius, SwarmDuration, SwarmDamage, SwarmHeal, SwarmBarrier, FalloffStart, FalloffEnd, MinimumDamage, ShotInterval, DroneDuration, DashDuration, FlightDuration, DashSpeed, FlightSpeed, InfuseCooldown, HUDOffset, HUDScale;
+        internal static ConfigEntry<bool> ShowHUD, Diagnostics;
+        internal static ConfigEntry<float> PassiveInfuse, PassiveUltimate;
+        internal static ConfigEntry<float> VFXScale, InfusedRadius, PrimaryRadius, PrimaryHealingRadius, InfusedHealingRadius, MomentumRadius, MomentumDamagePerSecond, MomentumBurnDuration;
+        internal static ConfigEntry<bool> EnableAudio, EnableUltimateVoice;
+        internal static ConfigEntry<float> AudioVolume, UltimateVoiceVolume;
+        internal static BuffDef Infused, InfusionSpent, InfuseCredit, UltimateCredit, Invigorated, Shrouded,
+            Suppressed;
+        internal static EquipmentDef DroneEquipment;
+        internal static GameObject BodyPrefab, SwarmPrefab, CombatEffect;
+        internal static Sprite[] Icons;
+        Harmony harmony;
 
-    public sealed class SwarmLaunch : MonoBehaviour
-    {
-        public Vector3 origin; public Vector3 direction; private Transform[] drones; private LineRenderer[] trails; private float age;
-        private Vector3 destination; private Quaternion facing;
-        private void Start()
-        {
-            facing = Quaternion.LookRotation(direction.sqrMagnitude > .001f ? direction : Vector3.forward);
-            direction = facing * Vector3.forward;
-            // Flight length is 3 m plus 0.65 m per unit of swarm speed, and it is shortened to
-            // stop 0.1 m before world geometry, with a minimum of 0.25 m.
-            float range = 3f + Mathf.Max(0f, Plugin.SwarmSpeed.Value) * .65f;
-            if(Physics.SphereCast(origin,.65f,direction,out var blocked,range,LayerIndex.world.mask,QueryTriggerInteraction.Ignore))
-                range = Mathf.Max(.25f,blocked.distance - .1f);
-            destination = origin + direction * range;
-            drones = new Transform[12]; trails = new LineRenderer[12];
-            for(int i=0;i<12;i++)
-            {
-                drones[i] = Art.MakeDrone().transform; drones[i].SetParent(transform,false);
-                trails[i] = DoctrineVFX.Line(transform,i%2==0 ? DoctrineVFX.Gold : DoctrineVFX.Pink,.035f,10,false);
-            }
-        }
-        private Vector3 Point(float t,int i)
-        {
-            float angle = i * Mathf.PI * 2f / 12f; var ring = facing * new Vector3(Mathf.Cos(angle),Mathf.Sin(angle)*.75f,0);
-            var source = origin + ring * .7f;
-            // Each drone bulges out from the straight path by sin(πt), so it is widest mid-flight.
-            // Drones spread over three bulge sizes of 1.2, 1.55 and 1.9.
-            return Vector3.Lerp(source, destination, t) + ring * Mathf.Sin(t*Mathf.PI) * (1.2f + i%3*.35f);
-        }
-        private void Update()
-        {
-            if(drones == null) return; age += Time.deltaTime; float t = Mathf.Clamp01(age/.65f);
-            for(int i=0;i<12;i++)
-            {
-                var p = Point(t,i); var ahead = Point(Mathf.Min(1,t+.02f),i) - p;
-                drones[i].position = p; if(ahead.sqrMagnitude > .001f) drones[i].rotation = Quaternion.LookRotation(ahead);
-                drones[i].localScale = Vector3.one * Mathf.Lerp(1,.45f,t);
-                // Trail points lag 0.026 of the flight per segment, so ten segments span about
-                // 0.23 of the 0.65 s flight.
-                for(int s=0;s<10;s++) trails[i].SetPosition(s,transform.InverseTransformPoint(Point(Mathf.Max(0,t-s*.026f),i)));
-            }
-            if(t>=1) { DoctrineVFX.Burst(destination,1.4f,DoctrineVFX.Pink); Destroy(gameObject); }
-        }
-    }
-    public sealed class InfusedPiercingTrace : MonoBehaviour
-    {
-        public Vector3 from; public Vector3 to; private float age; private float distance;
-        private LineRenderer[] ribbons; private int points; private Vector3[] positions;
-        private void Start()
-        {
-            var direction = (to-from).normalized; distance = Mathf.Min(Vector3.Distance(from,to),2000f);
-            transform.position=from; transform.rotation=Quaternion.LookRotation(direction.sqrMagnitude>.001f?direction:Vector3.forward);
-            // The trace uses roughly one point per 2 m, clamped to 16–96. The distance itself is
-            // capped at 2000 m.
-            points = Mathf.Clamp(Mathf.CeilToInt(distance / 2f), 16, 96);
-            positions = new Vector3[points];
-            ribbons = new LineRenderer[4];
-            for(int r=0;r<4;r++) ribbons[r]=DoctrineVFX.Line(transform,DoctrineVFX.Pink,.045f,points,false);
-            Draw(0);
-        }
-        private void Draw(float progress)
-        {
-            for(int r=0;r<ribbons.Length;r++)
-            {
-                for(int i=0;i<points;i++)
-                {
-                    // The radius eases from zero over the first 3 m, so ribbons start at the
-                    // muzzle. Each of the 4 ribbons is a quarter turn apart, and each makes 6
-                    // turns along the trace.
-                    float t=i/(float)(points-1),z=t*distance,a=t*Mathf.PI*12+r*Mathf.PI*.5f,radius=(.4f+progress*Plugin.InfusedRadius.Value)*Mathf.Sin(Mathf.Min(1,t*distance/3)*Mathf.PI*.5f);
-                    positions[i]=new Vector3(Mathf.Cos(a)*radius,Mathf.Sin(a)*radius,z);
-                }
-                ribbons[r].SetPositions(positions);
-                var c=DoctrineVFX.Pink;c.a=(1-progress)*.8f;ribbons[r].startColor=ribbons[r].endColor=c;
-            }
-        }
-        private void Update() { if(ribbons == null) return; age += Time.deltaTime; var p=Mathf.Clamp01(age/.24f); Draw(p); if(p>=1)Destroy(gameObject); }
-    }
-    public sealed class PiercingImpact : MonoBehaviour
-    {
-        public Color color; private LineRenderer[] arcs; private float age;
-        private void Start()
-        { arcs = new LineRenderer[2]; for(int r=0;r<2;r++) arcs[r]=DoctrineVFX.Line(transform,color,.06f,20,false); Draw(0); }
-        private void Draw(float p)
-        {
-            for(int r=0;r<2;r++) {
-                for(int i=0;i<20;i++) { float a=r*Mathf.PI+.2f+i*2.5f/19f,b=.55f+p*.55f;arcs[r].SetPosition(i,new Vector3(Mathf.Cos(a)*b,Mathf.Sin(a)*b,0)); }
-                var c=color;c.a=1-p;arcs[r].startColor=arcs[r].endColor=c;
-            }
-        }
-        private void Update() { if(arcs == null) return; age += Time.deltaTime; var p=Mathf.Clamp01(age/.3f);Draw(p);if(p>=1)Destroy(gameObject); }
-    }
-    // A broad purple haze around the arrival pose.
-    public sealed class EntranceMist : MonoBehaviour
-    {
-        internal DoctrinePose pose; private SoftGlow[] puffs;
-        private void Start()
-        { puffs = new SoftGlow[12]; for(int i=0;i<puffs.Length;i++) { puffs[i] = SoftGlow.Mist(transform); puffs[i].gameObject.name = "DoctrineEntranceMist"; } }
-        private void LateUpdate()
-        {
-            if(puffs == null || !pose) return;
-            float age = pose.EntranceAge;
-            // The mist stays full for 0.5 s after arrival, then smoothly fades out over 1.4 s.
-            float strength = 1 - Mathf.SmoothStep(0, 1, Mathf.Clamp01((age - .5f) / 1.4f));
-            for(int i=0;i<puffs.Length;i++)
-            {
-                var puff = puffs[i]; puff.gameObject.SetActive(strength > .001f);
-                if(strength <= .001f) continue;
-                float angle = i * Mathf.PI * 2f / puffs.Length + age * .7f;
-                puff.transform.localPosition = new Vector3(Mathf.Cos(angle)*.33f, .35f + i%4*.42f + Mathf.Sin(angle)*.07f, Mathf.Sin(angle)*.33f);
-                puff.opacity = strength; puff.size = new Vector2(.95f+age*.14f,1.25f+age*.1f);
-            }
-        }
-    }
-    internal static class DroneEquipmentActions
-    {
-        internal static bool IsDoctrine(CharacterBody body) =>
-            body && body.baseNameToken == "DOCTRINE_NAME";
-        internal static bool Locked(Inventory inventory)
-        {
-            var master = inventory.GetComponent<CharacterMaster>();
-            // This also matches by body prefab, so the inventory stays locked while the master has
-            // no live body, such as between death and respawn.
-            return master && (IsDoctrine(master.GetBody())
-                            || master.bodyPrefab == Plugin.BodyPrefab);
-        }
-        internal static CharacterBody NormalTarget(CharacterBody owner, Ray aim)
-            => Combat.Aimed(owner, aim, 55f, 3f, true, false, -1f).FirstOrDefault();
-
-        internal static float Deploy(CharacterBody owner, Ray aim, bool infused)
-        {
-            float recharge = 10f;
-            DoctrineVFX.Send(3,owner.corePosition,owner.corePosition+aim.direction,
-                infused,false,owner);
-            if(infused)
-            {
-                // An infused deploy reaches every living allied player plus the owner, but not
-                // allied non-player units.
-                foreach(var unit in CharacterBody.readOnlyInstancesList)
-                    if(unit && unit.healthComponent && unit.healthComponent.alive &&
-                       Combat.Allied(owner, unit) && (unit.isPlayerControlled || unit == owner))
-                        Combat.Deploy(owner, unit, true);
-            }
-            else
-            {
-                var target = NormalTarget(owner, aim);
-                Combat.Deploy(owner, target ? target : owner, false);
-                // A normal deploy on another target recharges in 8 s. Falling back to the owner
-                // takes 12 s. The infused deploy uses 10 s.
-                recharge = target && target != owner ? 8f : 12f;
-            }
-            Plugin.Trace("Drone equipment deployed; infused=" + infused);
-            return recharge;
-        }
-    }
-
-    [HarmonyPatch(typeof(EquipmentSlot), "PerformEquipmentAction")]
-    internal static class DroneEquipmentPatch
-    {
-        private static readonly MethodInfo CooldownScale = AccessTools.Method(typeof(Inventory),
-            "CalculateEquipmentCooldownScale");
-        private static bool Prefix(EquipmentSlot __instance, EquipmentDef equipmentDef, ref bool __result)
-        {
-            if(equipmentDef != Plugin.DroneEquipment) return true;
-            var owner = __instance.characterBody;
-            // Equipment effects run only on the server. A dead or missing owner reports failure
-            // without running the original action.
-            if(!NetworkServer.active || !owner || !owner.healthComponent.alive)
-            { __result = false; return false; }
-            var ready = Infusion.Ready(owner);
-            // Infusion is consumed before deploying, so the infused path runs at most once per
-            // charge.
-            if(ready) Infusion.Consume(owner);
-            float recharge = DroneEquipmentActions.Deploy(owner, owner.inputBank.GetAimRay(), ready);
-            __instance.SetFireEquipmentResult(new EquipmentSlot.FireEquipmentResult
-            { cooldownOverride = recharge * (float)CooldownScale.Invoke(owner.inventory, null) });
-            __result = true; return false;
-        }
-    }
-
-    [HarmonyPatch]
-    internal static class DroneLockPatch
-    {
-        private static MethodBase TargetMethod() => AccessTools.Method(typeof(Inventory),
-            "SetEquipment", new[] { typeof(EquipmentState).MakeByRefType(),
-                typeof(EquipmentLocation).MakeByRefType() });
         /// <summary>
-        /// This blocks any change to slot 0 of a locked inventory unless the drone equipment is
-        /// being set. Other slots and other characters pass through.
+        /// Settings are bound before any event handler or Harmony patch is installed, so every
+        /// static ConfigEntry is non-null by the time spawned bodies, damage events or patched
+        /// methods read it.
         /// </summary>
-        private static bool Prefix(Inventory __instance, ref EquipmentState equipmentState,
-            ref EquipmentLocation location)
-            => location.slot != 0 || !DroneEquipmentActions.Locked(__instance)
-               || equipmentState.equipmentIndex == Plugin.DroneEquipment.equipmentIndex;
-    }
-    [HarmonyPatch(typeof(EquipmentDef), "AttemptGrant")]
-    internal static class DronePickupPatch
-    {
-        private static bool Prefix(ref PickupDef.GrantContext context)
+        void Awake()
         {
-            if(!DroneEquipmentActions.IsDoctrine(context.body) || !context.body.inventory) return true;
-            var query = Inventory.EquipmentLocationQueryArgs.defaultPickup;
-            // Letting the method return true keeps the normal grant when the best slot is not slot
-            // 0. Otherwise the pickup stays in the world without a notification instead of
-            // replacing the locked drone equipment.
-            if(context.body.inventory.FindBestEquipmentLocationOrCurrent(ref query).slot != 0) return true;
-            context.shouldDestroy = false; context.shouldNotify = false;
-            if(context.controller) context.controller.StartWaitTime(); return false;
+            Instance = this;
+            ShowHUD = Config.Bind("Controls", "ShowInfuseHUD", true, "Show compact Infuse charges and recharge bar below the crosshair.");
+            HUDOffset = Config.Bind("Controls", "InfuseHUDOffset", 58f, "Distance below screen-center crosshair, in 1080p pixels.");
+            HUDScale = Config.Bind("Controls", "InfuseHUDScale", 1f, new ConfigDescription("Scale of compact charge UI.", new AcceptableValueRange<float>(0.5f, 2f)));
+            // The range keeps the recharge between 0.2 and 60 seconds before cooldown items apply;
+            // for example, an 8 second base with a 25% reduction gives 6 seconds.
+            InfuseCooldown = Config.Bind("Balance", "InfuseRechargeSeconds", 8f, new ConfigDescription("Base recharge time per Infuse charge; modified by RoR2 cooldown items.", new AcceptableValueRange<float>(0.2f, 60f)));
+            Diagnostics = Config.Bind("Testing", "Diagnostics", false, "Log casts and combat results to BepInEx for testing.");
+            // At 0.5 seconds per 100, dealing 400 damage returns 2 seconds of Infuse recharge;
+            // nothing is stored once all charges are full.
+            PassiveInfuse = Config.Bind("Passive", "InfuseSecondsPer100", 0.5f, new ConfigDescription("Infuse recharge returned per 100 actual damage or effective skill healing. No stored credit at full stock.", new AcceptableValueRange<float>(0f, 10f)));
+            PassiveUltimate = Config.Bind("Passive", "UltimateSecondsPer100", 1f, new ConfigDescription("Ultimate recharge returned per 100 actual damage or effective skill healing.", new AcceptableValueRange<float>(0f, 20f)));
+            VFXScale = Config.Bind("Visuals", "EffectIntensity", 1f, new ConfigDescription("Brightness and width of original Doctrine combat effects; does not alter hit detection.", new AcceptableValueRange<float>(0.5f, 2f)));
+            EnableAudio = Config.Bind("Audio", "EnableSkillSounds", true, "Enable distinct weapon and skill cues; respects master and SFX volume.");
+            UltimateVoiceVolume = Config.Bind("Audio", "UltimateVoiceVolume", 1.3f, new ConfigDescription("Independent ultimate voice gain; follows master and SFX volume.", new AcceptableValueRange<float>(0f, 2f)));
+            AudioVolume = Config.Bind("Audio", "SkillVolume", 0.65f, new ConfigDescription("Additional sound volume multiplier.", new AcceptableValueRange<float>(0f, 1f)));
+            EnableUltimateVoice = Config.Bind("Audio", "EnableUltimateVoice", true, "Play the custom bank's ultimate voice event when a compiled DoctrineAudio.bnk is installed.");
+            // Audio is initialized after the audio settings it reads are bound and before the
+            // balance settings, which it does not need.
+            DoctrineAudio.Initialize(gameObject);
+            ScepterDamage = Config.Bind("Balance", "ScepterDamageCoefficient", 3.8f, new ConfigDescription("Damage per single normal shot.", new AcceptableValueRange<float>(0.1f, 20f)));
+            PrimaryRadius = Config.Bind("Balance", "PrimaryHitRadius", 1.5f, new ConfigDescription("Normal shot radius in meters, plus target body radius.", new AcceptableValueRange<float>(0.1f, 3f)));
+            InfusedRadius = Config.Bind("Balance", "InfusedShockRadius", 4.5f, new ConfigDescription("Radius of instantaneous piercing shock, in meters.", new AcceptableValueRange<float>(1f, 10f)));
+            PrimaryHealingRadius = Config.Bind("Balance", "PrimaryHealingRadius", 2f, new ConfigDescription("Base ally healing radius in meters, plus the target body radius.", new AcceptableValueRange<float>(0.1f, 10f)));
+            InfusedHealingRadius = Config.Bind("Balance", "InfusedHealingRadius", 5.5f, new ConfigDescription("Base infused ally healing radius in meters, plus the target body radius.", new AcceptableValueRange<float>(0.1f, 15f)));
+            InfusedDamage = Config.Bind("Balance", "InfusedDamageCoefficient", 10f, new ConfigDescription("Damage per infused piercing shot.", new AcceptableValueRange<float>(0.1f, 40f)));
+            ShotInterval = Config.Bind("Balance", "ShotInterval", 0.8f, new ConfigDescription("Recovery between single click shots, divided by attack speed.", new AcceptableValueRange<float>(0.1f, 3f)));
+            // FalloffStart and FalloffEnd have no range check, so the config file can set the
+            // start beyond the end.
+            FalloffStart = Config.Bind("Balance", "FalloffStart", 40f, "Damage falloff begins at this distance in meters.");
+            FalloffEnd = Config.Bind("Balance", "FalloffEnd", 100f, "Damage reaches its minimum multiplier at this distance; no range cutoff.");
+            // With the defaults, full damage holds up to 40 m and reaches 0.5 at 100 m and beyond;
+            // there is no range cutoff.
+            MinimumDamage = Config.Bind("Balance", "MinimumDamageMultiplier", 0.5f, new ConfigDescription("Damage retained at long range.", new AcceptableValueRange<float>(0.05f, 1f)));
+            HealCoefficient = Config.Bind("Balance", "ScepterHealCoefficient", 2f, new ConfigDescription("Ally healing per shot, scaled by your damage stat.", new AcceptableValueRange<float>(0.1f, 20f)));
+            DroneHeal = Config.Bind("Balance", "DroneHealFractionPerSecond", 0.05f, new ConfigDescription("Target maximum health healed per second.", new AcceptableValueRange<float>(0f, 0.3f)));
+            // The bonus is added to attack speed, not multiplied, so 1 means +100%.
+            DroneSpeed = Config.Bind("Balance", "DroneAttackSpeedBonus", 1f, new ConfigDescription("Additive attack speed bonus; 1 = +100%.", new AcceptableValueRange<float>(0f, 3f)));
+            DroneDuration = Config.Bind("Balance", "DroneDuration", 8f, "Deployed drone duration in seconds.");
+            DashDuration = Config.Bind("Balance", "DashDuration", 1.9f, "Normal horizontal movement duration.");
+            FlightDuration = Config.Bind("Balance", "FlightDuration", 4f, "Infused free flight duration.");
+            DashSpeed = Config.Bind("Balance", "DashSpeedMultiplier", 5f, "Normal dash speed relative to current movement speed.");
+            FlightSpeed = Config.Bind("Balance", "FlightSpeedMultiplier", 5f, "Infused flight speed relative to current movement speed.");
+            MomentumRadius = Config.Bind("Balance", "MomentumContactRadius", 5f, new ConfigDescription("Movement contact and lingering afterimage burn radius in meters.", new AcceptableValueRange<float>(1f, 15f)));
+            // At 2 per second with 0.2 s ticks, each tick deals 0.4 damage coefficient.
+            MomentumDamagePerSecond = Config.Bind("Balance", "MomentumContactDamagePerSecond", 2f, new ConfigDescription("Contact damage coefficient per second; ticks every 0.2s with 0.3 proc coefficient.", new AcceptableValueRange<float>(0f, 20f)));
+            MomentumBurnDuration = Config.Bind("Balance", "MomentumBurnDuration", 3f, new ConfigDescription("Native burn duration from movement contact or a lingering afterimage.", new AcceptableValueRange<float>(0.5f, 10f)));
+            // These three suppression caps have no range check; the normal cap ramps up over 3
+            // seconds.
+            Suppression = Config.Bind("Balance", "DeliveranceNormalReduction", 0.5f, "Maximum health suppression cap for normal enemies; ramps up over 3 seconds.");
+            EliteSuppression = Config.Bind("Balance", "DeliveranceEliteReduction", 0.3f, "Maximum health suppression cap for elites.");
+            BossSuppression = Config.Bind("Balance", "DeliveranceBossReduction", 0.2f, "Maximum health suppression cap for champion/boss bodies.");
+            SwarmCastRange = Config.Bind("Balance", "DeliveranceCastRange", 12f, new ConfigDescription("Maximum aimed placement distance in meters. Mod default; original game value not verified.", new AcceptableValueRange<float>(1f, 100f)));
+            SwarmSpeed = Config.Bind("Balance", "DeliveranceTravelSpeed", 3.6f, "Moving swarm speed, meters per second; bounces off world geometry.");
+            SwarmRadius = Config.Bind("Balance", "DeliveranceRadius", 14f, "Swarm support and damage radius in meters.");
+            SwarmDuration = Config.Bind("Balance", "DeliveranceDuration", 7f, "Moving swarm lifetime in seconds.");
+            SwarmDamage = Config.Bind("Balance", "DeliveranceDamagePerSecond", 3f, "Damage coefficient per second; 3 = 300% per second.");
+            SwarmHeal = Config.Bind("Balance", "DeliveranceHealPerSecond", 0.04f, "Ally maximum health healed per second.");
+            SwarmBarrier = Config.Bind("Balance", "DeliveranceBarrierPerSecond", 0.05f, "Ally maximum health granted as barrier per second.");
+            // These subscriptions are static events; each one must be removed in OnDestroy,
+            // otherwise handlers keep firing on a destroyed plugin.
+            ContentManager.collectContentPackProviders += Collect;
+            RoR2Application.onLoad += RequireMatchingMod;
+            CharacterBody.onBodyStartGlobal += BodyStarted;
+            // The handler is added through a server-only damage event, so it runs only on the
+            // host.
+            GlobalEventManager.onServerDamageDealt += LifeCircuit.DamageDealt;
+            harmony = new Harmony(GUID);
+            // PatchAll applies every Harmony patch class in this assembly under the plugin GUID,
+            // which is also the ID UnpatchSelf uses to remove them.
+            harmony.PatchAll(typeof(Plugin).Assembly);
+            Logger.LogInfo("Doctrine " + VERSION + " initializing; piercing support shots, drone equipment and Life Circuit passive.");
         }
-    }
 
-    public sealed class LocalVoice : MonoBehaviour
-    {
-        internal static int Starts, Completions;
-        private nint device, header, data; private bool prepared; private float age;
-        private static LocalVoice current; private static byte[] pcm;
-        [DllImport("winmm.dll")] private static extern uint waveOutOpen(out nint handle, uint device,
-            ref Format format, nint callback, nint instance, uint flags);
-        [DllImport("winmm.dll")] private static extern uint waveOutPrepareHeader(nint handle, nint header, uint size);
-        [DllImport("winmm.dll")] private static extern uint waveOutWrite(nint handle, nint header, uint size);
-        [DllImport("winmm.dll")] private static extern uint waveOutReset(nint handle);
-        [DllImport("winmm.dll")] private static extern uint waveOutUnprepareHeader(nint handle, nint header, uint size);
-        [DllImport("winmm.dll")] private static extern uint waveOutClose(nint handle);
-        private uint HeaderSize => (uint)Marshal.SizeOf(typeof(Header));
-
-        internal static float Volume(string field)
-        {
-            try
-            {
-                object cvar = typeof(AudioManager).GetField(field,BindingFlags.Public|BindingFlags.Static|BindingFlags.FlattenHierarchy).GetValue(null);
-                // The cvar is read through its string value on a 0–100 scale, parsed with the
-                // invariant culture and mapped to 0–1. Any reflection or parse failure counts as
-                // silent.
-                return float.TryParse((string)cvar.GetType().GetMethod("GetString").Invoke(cvar,null),
-                    System.Globalization.NumberStyles.Float,System.Globalization.CultureInfo.InvariantCulture,out float value)
-                    ? Mathf.Clamp01(value / 100f) : 0;
-            }
-            catch { return 0; }
-        }
-        internal static float Gain()
-        {
-            if(!Plugin.EnableAudio.Value || !Plugin.EnableUltimateVoice.Value) return 0;
-            return Plugin.UltimateVoiceVolume.Value * Volume("cvVolumeMaster")
-                * Volume("cvVolumeSfx");
-        }
-        internal static bool Play(Vector3 position)
-        {
-            // Playback goes through the Windows waveOut API, so it only runs in a Windows player
-            // that is not in batch mode, during a run.
-            if(Application.platform != RuntimePlatform.WindowsPlayer || Application.isBatchMode ||
-               !Run.instance) return false;
-            // A replay cancels, not adds to, the prior voice.
-            float gain = Gain();
-            float distance = float.PositiveInfinity;
-            foreach(var listener in DoctrineAudio.Listeners())
-                if(listener && listener.isActiveAndEnabled)
-                    distance = Mathf.Min(distance, Vector3.Distance(position, listener.transform.position));
-            // Gain is full within 10 m of the nearest active listener and fades linearly to
-            // nothing at 55 m. For example, 32.5 m gives (55 − 32.5) / 45 = 0.5. With no listener
-            // the distance stays infinite and the line is skipped.
-            gain *= Mathf.Clamp01((55f - distance) / 45f);
-            if(gain <= .001f) return false;
-            // Only one voice exists at a time, so a new ultimate stops and frees the previous
-            // device before opening another one.
-            if(current) { current.Stop(); Destroy(current.gameObject); current = null; }
-            var obj = new GameObject("DoctrineLocalUltimateVoice");
-            var voice = obj.AddComponent<LocalVoice>(); current = voice;
-            try
-            {
-                // The file is parsed once per process. A failed parse leaves pcm null, so the next
-                // play retries the load.
-                if(pcm == null)
-                {
-                    string path = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location),
-                        "audio", "UltimateVoice.local.wav");
-                    if(!File.Exists(path)) path = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location),
-                        "audio", "UltimateVoice.wav");
-                    using(var p = new BinaryReader(File.OpenRead(path)))
-                    {
-                        // Walk RIFF chunks instead of assuming a canonical
-                        // header; reject unrelated or malformed PCM and bound
-                        // the worst-case buffer.
-                        if(new string(p.ReadChars(4)) != "RIFF") throw new InvalidDataException("RIFF required");
-                        p.ReadInt32();
-                        if(new string(p.ReadChars(4)) != "WAVE") throw new InvalidDataException("WAVE required");
-                        bool format = false;
-                        while(p.BaseStream.Position + 8 <= p.BaseStream.Length)
-                        {
-                            string chunk = new string(p.ReadChars(4)); int length = p.ReadInt32();
-                            long next = p.BaseStream.Position + length;
-                            // A negative or overrunning length would seek outside the file, so it
-                            // aborts the load instead.
-                            if(length < 0 || next > p.BaseStream.Length) throw new InvalidDataException("WAV chunk bounds");
-                            if(chunk == "fmt ")
-                            {
-                                // This requires format tag 1 (integer PCM), one channel and 48000
-                                // Hz. The byte rate and block align read on the next line are
-                                // skipped unchecked.
-                                format = p.ReadUInt16() == 1 && p.ReadUInt16() == 1 && p.ReadUInt32() == 48000;
-                                p.ReadUInt32(); p.ReadUInt16();
-                                format = format && p.ReadUInt16() == 16;
-                            }
-                            else if(chunk == "data")
-                            {
-                                // The cap of 48000 × 2 × 10 = 960000 bytes is 10 s of 16-bit mono
-                                // at 48 kHz. An odd length would split a sample. A data chunk
-                                // found before or without a valid fmt chunk is rejected.
-                                if(!format || length % 2 != 0 || length > 48000*2*10)
-                                    throw new InvalidDataException("PCM16 mono 48kHz <=10s required");
-                                pcm = p.ReadBytes(length); break;
-                            }
-                            // RIFF chunks are padded to an even length, so an odd-length chunk
-                            // skips one extra byte. For example, a length of 5 advances 6 bytes.
-                            p.BaseStream.Position = next + (length & 1);
-                        }
-                        if(pcm == null) throw new InvalidDataException("No PCM data");
-                    }
-                }
-                // The cached PCM stays at full scale, and each play scales its own copy, so volume
-                // changes apply on the next play without reloading the file.
-                var samples=(byte[])pcm.Clone();
-                for(int i=0;i<samples.Length;i+=2)
-                {
-                    // Samples are 16-bit little-endian, low byte first.
-                    short sample=(short)(samples[i]|samples[i+1]<<8);
-                    // The result is clamped to ±32767, so a gain above 1 saturates instead of
-                    // wrapping. For example, sample 20000 at gain 1.5 gives 30000, but 25000 at
-                    // gain 1.5 clamps to 32767.
-                    short scaled=(short)Mathf.Clamp(sample*gain,-32767,32767);
-                    samples[i]=(byte)(scaled&255);samples[i+1]=(byte)((scaled>>8)&255);
-                }
-                // The byte rate and alignment follow from mono 16-bit at 48 kHz: 48000 × 2 = 96000
-                // bytes per second, 2 bytes per frame.
-                var wave = new Format { tag = 1, channels = 1, rate = 48000, bytesPerSecond = 96000, align = 2, bits = 16 };
-                // uint.MaxValue selects the default wave output device. Flags 0 means no callback,
-                // which is why completion is polled in Update.
-                uint r = waveOutOpen(out voice.device, uint.MaxValue, ref wave, IntPtr.Zero, IntPtr.Zero, 0);
-                if(r != 0) throw new IOException("waveOutOpen=" + r);
-                voice.data = Marshal.AllocHGlobal(samples.Length);
-                Marshal.Copy(samples, 0, voice.data, samples.Length);
-                voice.header = Marshal.AllocHGlobal((int)voice.HeaderSize);
-                Marshal.StructureToPtr(new Header { data = voice.data, length = (uint)samples.Length }, voice.header, false);
-                r = waveOutPrepareHeader(voice.device, voice.header, voice.HeaderSize);
-                if(r != 0) throw new IOException("prepare=" + r);
-                voice.prepared = true;
-                r = waveOutWrite(voice.device, voice.header, voice.HeaderSize);
-                if(r != 0) throw new IOException("write=" + r);
-                Starts++; Plugin.Log("Original ultimate voice: PCM playback started");
-                return true;
-            }
-            catch(Exception exception)
-            {
-                Plugin.Log("Original voice unavailable: " + exception.Message); voice.Stop();
-                Destroy(obj); return false;
-            }
-        }
-        private void Update()
-        {
-            age += Time.unscaledDeltaTime;
-            // Stopping when gain drops to zero makes muting the master or effects volume, or
-            // disabling the voice, cut the line off mid-play, because the samples were scaled once
-            // when playback started.
-            if(!Run.instance || Gain() <= .001f || age > 10f)
-            { Stop(); Destroy(gameObject); return; }
-            // Bit 1 of the header flags is the done flag the driver sets when the buffer has been
-            // played, so this poll is the only completion signal, because no callback is
-            // registered with waveOutOpen.
-            if(header != IntPtr.Zero && (((Header)Marshal.PtrToStructure(header,typeof(Header))).flags & 1) != 0)
-            { Completions++; Plugin.Log("Original ultimate voice: PCM playback completed"); Stop(); Destroy(gameObject); }
-        }
-        private void Stop()
-        {
-            // Unprepare must succeed before the device is closed and the buffers freed; if it
-            // fails, the method returns early and leaves device, header and data allocated rather
-            // than freeing memory the driver may still use.
-            if(device != IntPtr.Zero) { waveOutReset(device); if(prepared && waveOutUnprepareHeader(device,header,HeaderSize)!=0) return; prepared=false; waveOutClose(device); device=IntPtr.Zero; }
-            if(header != IntPtr.Zero) { Marshal.FreeHGlobal(header); header=IntPtr.Zero; }
-            if(data != IntPtr.Zero) { Marshal.FreeHGlobal(data); data=IntPtr.Zero; }
-        }
-        private void OnDestroy() { Stop(); if(current == this) current = null; }
         /// <summary>
-        /// Pack 2 keeps the native wave format layout, putting the rate at offset 4.
+        /// Teardown mirrors Awake: each event removed here was added there, so both lists must
+        /// change together.
         /// </summary>
-        [StructLayout(LayoutKind.Sequential, Pack = 2)]
-        private struct Format { public ushort tag, channels; public uint rate, bytesPerSecond; public ushort align, bits, extra; }
-        private struct Header { public nint data; public uint length, recorded; public nuint user; public uint flags,loops; public nint next; public nuint reserved; }
+        void OnDestroy()
+        {
+            ContentManager.collectContentPackProviders -= Collect;
+            RoR2Application.onLoad -= RequireMatchingMod;
+            CharacterBody.onBodyStartGlobal -= BodyStarted;
+            GlobalEventManager.onServerDamageDealt -= LifeCircuit.DamageDealt;
+            DoctrineVFX.Dispose();
+            // UnpatchSelf is guarded because Awake may not have reached the Harmony step.
+            if (harmony != null) harmony.UnpatchSelf();
+        }
+
+        /// <summary>
+        /// Server and clients must agree on both skills and numeric tuning.
+        /// </summary>
+        void RequireMatchingMod()
+        {
+            // The signature joins the GUID and VERSION, so any version bump makes peers on the
+            // older build fail the compatibility check.
+            string signature = GUID + ";" + VERSION;
+            // The list may still be null when the game finishes loading, so it falls back to
+            // empty; Distinct keeps a repeated onLoad from adding the signature twice.
+            NetworkModCompatibilityHelper.networkModList =
+                (NetworkModCompatibilityHelper.networkModList ?? Enumerable.Empty<string>())
+                .Concat(new[] { signature })
+                .Distinct()
+                .ToArray();
+        }
+
+        void Collect(ContentManager.AddContentPackProviderDelegate add)
+        {
+            add(new DoctrineContent());
+        }
+
+        /// <summary>
+        /// This runs for every character body that starts, on host and clients alike.
+        /// </summary>
+        void BodyStarted(CharacterBody body)
+        {
+            // Only bodies named by the hero token get the controller, and the check prevents a
+            // second controller if the body already carries one.
+            if (body.baseNameToken == "DOCTRINE_NAME" && !body.GetComponent<DoctrineController>())
+                body.gameObject.AddComponent<DoctrineController>();
+            // Equipment is given only on the server, since inventory changes are replicated from
+            // there. The body must have an inventory and the equipment must already be registered;
+            // otherwise the step is skipped.
+            if (NetworkServer.active && body.baseNameToken == "DOCTRINE_NAME" && body.inventory && DroneEquipment)
+            {
+                // A zero location puts the drone in the default equipment slot, replacing whatever
+                // was there.
+                EquipmentLocation location = EquipmentLocation.zero;
+                body.inventory.SetEquipmentIndex(DroneEquipment.equipmentIndex, ref location);
+            }
+            // Unlike the controller, DroneVisual is added to every body, not only the hero, at
+            // most once per body.
+            if (!body.GetComponent<DroneVisual>()) body.gameObject.AddComponent<DroneVisual>();
+        }
+
+        /// <summary>
+        /// Trace output depends on the Diagnostics setting, so it is free when testing is off; Log
+        /// always writes.
+        /// </summary>
+        internal static void Trace(string text)
+        {
+            // Trace and Log both need Instance, which is set at the top of Awake, so calling them
+            // earlier fails.
+            if (Diagnostics.Value) Instance.Logger.LogInfo(text);
+        }
+
+        internal static void Log(string text)
+        {
+            Instance.Logger.LogInfo(text);
+        }
     }
 }
