@@ -69,8 +69,8 @@ public sealed class Afterimage : MonoBehaviour {
     void Update() {
         // Alpha falls linearly from 1 at age 0 to 0 at 0.48 seconds; at 0.24 seconds it is 0.5,
         // giving a tint alpha of 0.15.
-        age += Time.deltaTime; ApplyAlpha(Mathf.Clamp01(1f - age / 0.48f));
-        if (age >= 0.48f) {
+        age += Time.deltaTime; ApplyAlpha(Mathf.Clamp01(1f - age / MomentumDamage.EchoLifetime));
+        if (age >= MomentumDamage.EchoLifetime) {
             // At most 32 afterimages are kept idle; beyond that they are destroyed, and OnDestroy
             // frees their baked meshes.
             if (pool.Count < 32) { gameObject.SetActive(false); pool.Enqueue(this); }

@@ -104,19 +104,18 @@ static class Art {
         var boneArray=bones.ToArray();
         Plugin.Log("Doctrine rig bones: "+string.Join(",",boneArray.Select(b=>b.name).ToArray()));
         var shader=Shader.Find("Hopoo Games/Deferred/Standard"); if(!shader)throw new InvalidOperationException("No supported character shader is loaded.");
-        var source2=current.sharedMaterial; if(!source2)source2=Addressables.LoadAssetAsync<Material>("RoR2/Base/Commando/matCommandoDualies.mat").WaitForCompletion();
-        var template=source2?new Material(source2):new Material(shader); Plugin.Log("Doctrine shader: "+template.shader.name);
+        var baseMaterial=current.sharedMaterial; if(!baseMaterial)baseMaterial=Addressables.LoadAssetAsync<Material>("RoR2/Base/Commando/matCommandoDualies.mat").WaitForCompletion();
+        var template=baseMaterial?new Material(baseMaterial):new Material(shader); Plugin.Log("Doctrine shader: "+template.shader.name);
         // The material index is also the submesh index given to MeshMaker. 0 and 6 are cloth, 1
         // and 7 are metal, and 2 is the glowing pink.
         var materials=new[]{Mat(template,new Color(.07f,.06f,.08f),false),Mat(template,new Color(.65f,.45f,.20f),false),Mat(template,Pink,true),Mat(template,new Color(.31f,.17f,.12f),false),Mat(template,new Color(.85f,.81f,.70f),false),Mat(template,new Color(.035f,.022f,.020f),false),Mat(template,new Color(.8f,.055f,.4f),false),Mat(template,new Color(.48f,.32f,.14f),false)};
         var maker=new MeshMaker(model.transform,boneArray);
-        var headBone=maker.Find("head"); var chestBone=maker.Find("chest","spine2","spine.002","spine"); var pelvisBone=maker.Find("pelvis","hips","base");
-        var headPosition=maker.Position(headBone); var chestPosition=maker.Position(chestBone); var pelvisPosition=maker.Position(pelvisBone);
+        var headBone=maker.Find("head");
+        var headPosition=maker.Position(headBone);
         TailoredModel.Build(maker,boneArray,sphere,cube,display);
         // The head geometry is scaled about a point 0.09 below the head bone, so the head shrinks
         // toward the neck.
         maker.ResizeBoneGeometry(headBone,headPosition+Vector3.down*.09f,new Vector3(.94f,.88f,.94f));
-        var grip=maker.Find("hand.r"); maker.Position(grip);
         for(int m=0;m<materials.Length;m++){
             if(m==0||m==6){materials[m].SetTexture("_MainTex",SurfaceTexture("cloth"));if(materials[m].HasProperty("_SpecularStrength"))materials[m].SetFloat("_SpecularStrength",.08f);}
             // These properties are set without HasProperty checks, so they depend on the template

@@ -109,26 +109,26 @@ namespace DoctrineMod
             if (!baseBody) throw new InvalidOperationException("CommandoBody not available: verify supported game version.");
             var body = PrefabAPI.InstantiateClone(baseBody, "DoctrineBody", true);
             Plugin.BodyPrefab = body;
-            var identity = body.GetComponent<CharacterBody>();
-            identity.baseNameToken = "DOCTRINE_NAME";
-            identity.subtitleNameToken = "DOCTRINE_SUBTITLE";
-            identity.portraitIcon = Plugin.Icons[5].texture;
-            identity.bodyColor = accent;
-            identity.baseMaxHealth = 130f;
-            identity.levelMaxHealth = 39f;
-            identity.baseRegen = 1.0f;
-            identity.levelRegen = .2f;
-            identity.baseDamage = 12f;
-            identity.levelDamage = 2.4f;
-            identity.baseArmor = 0f;
-            identity.baseMoveSpeed = 7f;
-            identity.baseAttackSpeed = 1f;
-            identity.levelAttackSpeed = 0f;
-            identity.baseCrit = 1f;
-            identity.baseMaxShield = 0f;
-            identity.defaultCrosshairPrefab = DoctrineCrosshair.Build();
-            identity.sprintCrosshairPrefabOverride = identity.defaultCrosshairPrefab;
-            identity.preferredPodPrefab = LegacyResourcesAPI.Load<GameObject>("Prefabs/NetworkedObjects/SurvivorPod");
+            var characterBody = body.GetComponent<CharacterBody>();
+            characterBody.baseNameToken = "DOCTRINE_NAME";
+            characterBody.subtitleNameToken = "DOCTRINE_SUBTITLE";
+            characterBody.portraitIcon = Plugin.Icons[5].texture;
+            characterBody.bodyColor = accent;
+            characterBody.baseMaxHealth = 130f;
+            characterBody.levelMaxHealth = 39f;
+            characterBody.baseRegen = 1.0f;
+            characterBody.levelRegen = .2f;
+            characterBody.baseDamage = 12f;
+            characterBody.levelDamage = 2.4f;
+            characterBody.baseArmor = 0f;
+            characterBody.baseMoveSpeed = 7f;
+            characterBody.baseAttackSpeed = 1f;
+            characterBody.levelAttackSpeed = 0f;
+            characterBody.baseCrit = 1f;
+            characterBody.baseMaxShield = 0f;
+            characterBody.defaultCrosshairPrefab = DoctrineCrosshair.Build();
+            characterBody.sprintCrosshairPrefabOverride = characterBody.defaultCrosshairPrefab;
+            characterBody.preferredPodPrefab = LegacyResourcesAPI.Load<GameObject>("Prefabs/NetworkedObjects/SurvivorPod");
             var expansionRequirement = body.GetComponent<RoR2.ExpansionManagement.ExpansionRequirementComponent>();
             // The cloned body would otherwise carry the base body's expansion requirement and
             // could be locked behind that expansion.
@@ -192,9 +192,9 @@ namespace DoctrineMod
             // NetworkIdentity and NetworkTransform let the server spawn the swarm and stream its
             // position to clients twenty times a second (a 0.05 s interval).
             swarmSource.AddComponent<NetworkIdentity>();
-            var transform = swarmSource.AddComponent<NetworkTransform>();
-            transform.transformSyncMode = NetworkTransform.TransformSyncMode.SyncTransform;
-            transform.sendInterval = .05f;
+            var networkTransform = swarmSource.AddComponent<NetworkTransform>();
+            networkTransform.transformSyncMode = NetworkTransform.TransformSyncMode.SyncTransform;
+            networkTransform.sendInterval = .05f;
             swarmSource.AddComponent<TeamFilter>();
             swarmSource.AddComponent<Swarm>();
             // The swarm clone is registered as networked (third argument true) so it can be

@@ -27,7 +27,7 @@ namespace DoctrineMod
         /// </summary>
         float EntrancePoseTime { get { float t = EntranceAge; return t <= 1.75f ? t : t < 3.6f ? 1.75f + (t - 1.75f) * 0.6756757f : t - 0.6f; } }
         public float EntranceAge { get { return Mathf.Max(0f, Time.unscaledTime - displayStart); } }
-        Transform displayStaff, leftGrip;
+        Transform staffGrip, leftGrip;
         MaterialPropertyBlock revealBlock;
         Vector3 staffRest;
         bool staffStruck;
@@ -138,8 +138,8 @@ namespace DoctrineMod
             if (capeR) capeRightBase = capeR.localRotation;
             if (handR) rightHandRest = handR.localPosition;
             if (handL) leftHandRest = handL.localPosition;
-            displayStaff = Bone("DoctrineStaffGrip"); leftGrip = Bone("DoctrineLeftGrip");
-            if (displayStaff) rightPalmBind = displayStaff.localRotation;
+            staffGrip = Bone("DoctrineStaffGrip"); leftGrip = Bone("DoctrineLeftGrip");
+            if (staffGrip) rightPalmBind = staffGrip.localRotation;
             if (leftGrip) leftPalmBind = leftGrip.localRotation;
             // Display setup captures the transform as placed so OnDisable and each frame can
             // restore it.
@@ -495,12 +495,12 @@ namespace DoctrineMod
                 chestPoint + side * (0.28f + cast * 0.52f)
                     - up * (0.33f - cast * 0.4f)
                     + forward * (0.18f + cast * 0.08f), staffTarget, grip);
-            PlacePalm(upperR, foreR, handR, displayStaff, staff,
+            PlacePalm(upperR, foreR, handR, staffGrip, staff,
                 (-up + side), Quaternion.AngleAxis(-(12f + 18f * cast) * (1f - grip), forward) * transform.rotation);
             Vector3 other = Vector3.Lerp(
                 chestPoint - side * (0.25f + cast * 0.58f)
                     - up * (0.32f - cast * 0.39f) + forward * 0.22f,
-                displayStaff.position + up * 0.035f - side * 0.06f, grip);
+                staffGrip.position + up * 0.035f - side * 0.06f, grip);
             PlacePalm(upperL, foreL, handL, leftGrip, other,
                 (-up - side + forward * 0.25f),
                 Quaternion.AngleAxis(-15f * (1f - grip), forward) * transform.rotation);

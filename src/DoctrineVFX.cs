@@ -29,7 +29,7 @@ namespace DoctrineMod
             // registered; clients calling this do nothing.
             if (!UnityEngine.Networking.NetworkServer.active || !Plugin.CombatEffect) return;
             var data = new EffectData { origin = from, start = to, genericUInt = kind, genericBool = infused,
-                color = healing ? (Color32)Gold : (Color32)Pink,
+                color = healing ? Gold : Pink,
                 rotation = Quaternion.LookRotation((to - from).sqrMagnitude > .001f ? (to - from).normalized : Vector3.forward) };
             if (target) data.SetNetworkedObjectReference(target.gameObject);
             EffectManager.SpawnEffect(Plugin.CombatEffect, data, true);
@@ -179,8 +179,7 @@ namespace DoctrineMod
             // A headless batch-mode server has no renderer, so the effect object is dropped at
             // once.
             if (Application.isBatchMode) { Destroy(gameObject); return; }
-            var component = GetComponent<EffectComponent>();
-            var data = component.effectData;
+            var data = GetComponent<EffectComponent>().effectData;
             if (data == null) { Destroy(gameObject); return; }
             var reference = data.ResolveNetworkedObjectReference();
             var body = reference ? reference.GetComponent<CharacterBody>() : null;
@@ -188,18 +187,18 @@ namespace DoctrineMod
             {
                 // The muzzle is resolved again on each client, because the position the server
                 // sends may lag behind the locally animated model.
-                var hand = DoctrineVFX.Muzzle(body);
-                var travel = hand ? hand.position : data.origin;
+                var muzzle = DoctrineVFX.Muzzle(body);
+                var from = muzzle ? muzzle.position : data.origin;
                 var trail = gameObject.AddComponent<ScepterTrail>();
-                trail.from = travel; trail.to = data.start; trail.infused = data.genericBool;
+                trail.from = from; trail.to = data.start; trail.infused = data.genericBool;
                 // genericFloat carries the hit mask from ShotResult: bit 1 plays the normal weapon
                 // hit sound and bit 2 plays the healing one. When both bits are set (code 3), the
                 // volume drops from 0.65 to 0.46 so the two sounds together are not louder.
                 int code = Mathf.RoundToInt(data.genericFloat);
-                DoctrineAudio.Play(data.genericBool ? DoctrineSound.InfusedShot : DoctrineSound.Primary, travel);
-                float sound = code == 3 ? .46f : .65f;
-                if ((code & 1) != 0) WeaponAudio.Play(data.genericBool, false, travel, sound);
-                if ((code & 2) != 0) WeaponAudio.Play(data.genericBool, true, travel, sound);
+                DoctrineAudio.Play(data.genericBool ? DoctrineSound.InfusedShot : DoctrineSound.Primary, from);
+                float volume = code == 3 ? .46f : .65f;
+                if ((code & 1) != 0) WeaponAudio.Play(data.genericBool, false, from, volume);
+                if ((code & 2) != 0) WeaponAudio.Play(data.genericBool, true, from, volume);
                 // Only the locally controlled player's own controller gets the hit flag, so the
                 // hit feedback shows just for the shooter. A code of 2 means the shot only healed.
                 if (code != 0 && body && body.isPlayerControlled && RoR2.Util.HasEffectiveAuthority(body.gameObject))
@@ -208,7 +207,7 @@ namespace DoctrineMod
                     if (controller) { controller.HitUntil = Time.unscaledTime + .18f;
                         controller.HitHealing = code == 2; }
                 }
-                var flash = DoctrineVFX.Burst(travel, data.genericBool ? .22f : .12f, DoctrineVFX.Pink)
+                var flash = DoctrineVFX.Burst(from, data.genericBool ? .22f : .12f, DoctrineVFX.Pink)
                     .GetComponent<EnergyBurst>();
                 flash.duration = .08f; flash.intensity = .38f;
             }

@@ -72,30 +72,30 @@ namespace DoctrineMod
                         "audio", "UltimateVoice.local.wav");
                     if(!File.Exists(path)) path = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location),
                         "audio", "UltimateVoice.wav");
-                    using(var p = new BinaryReader(File.OpenRead(path)))
+                    using(var reader = new BinaryReader(File.OpenRead(path)))
                     {
                         // Walk RIFF chunks instead of assuming a canonical
                         // header; reject unrelated or malformed PCM and bound
                         // the worst-case buffer.
-                        if(new string(p.ReadChars(4)) != "RIFF") throw new InvalidDataException("RIFF required");
-                        p.ReadInt32();
-                        if(new string(p.ReadChars(4)) != "WAVE") throw new InvalidDataException("WAVE required");
+                        if(new string(reader.ReadChars(4)) != "RIFF") throw new InvalidDataException("RIFF required");
+                        reader.ReadInt32();
+                        if(new string(reader.ReadChars(4)) != "WAVE") throw new InvalidDataException("WAVE required");
                         bool format = false;
-                        while(p.BaseStream.Position + 8 <= p.BaseStream.Length)
+                        while(reader.BaseStream.Position + 8 <= reader.BaseStream.Length)
                         {
-                            string chunk = new string(p.ReadChars(4)); int length = p.ReadInt32();
-                            long next = p.BaseStream.Position + length;
+                            string chunk = new string(reader.ReadChars(4)); int length = reader.ReadInt32();
+                            long next = reader.BaseStream.Position + length;
                             // A negative or overrunning length would seek outside the file, so it
                             // aborts the load instead.
-                            if(length < 0 || next > p.BaseStream.Length) throw new InvalidDataException("WAV chunk bounds");
+                            if(length < 0 || next > reader.BaseStream.Length) throw new InvalidDataException("WAV chunk bounds");
                             if(chunk == "fmt ")
                             {
                                 // This requires format tag 1 (integer PCM), one channel and 48000
                                 // Hz. The byte rate and block align read on the next line are
                                 // skipped unchecked.
-                                format = p.ReadUInt16() == 1 && p.ReadUInt16() == 1 && p.ReadUInt32() == 48000;
-                                p.ReadUInt32(); p.ReadUInt16();
-                                format = format && p.ReadUInt16() == 16;
+                                format = reader.ReadUInt16() == 1 && reader.ReadUInt16() == 1 && reader.ReadUInt32() == 48000;
+                                reader.ReadUInt32(); reader.ReadUInt16();
+                                format = format && reader.ReadUInt16() == 16;
                             }
                             else if(chunk == "data")
                             {
@@ -104,11 +104,11 @@ namespace DoctrineMod
                                 // found before or without a valid fmt chunk is rejected.
                                 if(!format || length % 2 != 0 || length > 48000*2*10)
                                     throw new InvalidDataException("PCM16 mono 48kHz <=10s required");
-                                pcm = p.ReadBytes(length); break;
+                                pcm = reader.ReadBytes(length); break;
                             }
                             // RIFF chunks are padded to an even length, so an odd-length chunk
                             // skips one extra byte. For example, a length of 5 advances 6 bytes.
-                            p.BaseStream.Position = next + (length & 1);
+                            reader.BaseStream.Position = next + (length & 1);
                         }
                         if(pcm == null) throw new InvalidDataException("No PCM data");
                     }

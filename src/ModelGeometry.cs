@@ -26,8 +26,8 @@ namespace DoctrineMod
                 for (int i = 0; i < y.Length - 1; i++)
                     for (int step = 0; step < 3; step++)
                     {
-                        float tt = step / 3f; py.Add(Mathf.Lerp(y[i], y[i + 1], tt));
-                        px.Add(Curve(x, i, tt)); pz.Add(Curve(z, i, tt));
+                        float t = step / 3f; py.Add(Mathf.Lerp(y[i], y[i + 1], t));
+                        px.Add(Curve(x, i, t)); pz.Add(Curve(z, i, t));
                     }
                 // The loop never reaches t = 1, so the last node is appended once here to end
                 // exactly on it.
@@ -94,11 +94,11 @@ namespace DoctrineMod
             var v = new List<Vector3>(); var uv = new List<Vector2>(); var tris = new List<int>();
             // Per ring: height, half-width, front z and back z; the front shrinks from 0.21 to
             // 0.045 to form the toe.
-            float[] yy = { -.075f, .025f, .18f }; float[] rr = { .073f, .070f, .052f }; float[] fr = { .21f, .19f, .045f };
-            float[] bb = { -.09f, -.085f, -.065f };
+            float[] heights = { -.075f, .025f, .18f }; float[] halfWidths = { .073f, .070f, .052f }; float[] fronts = { .21f, .19f, .045f };
+            float[] backs = { -.09f, -.085f, -.065f };
             for (int ring = 0; ring < 3; ring++)
             {
-                v.AddRange(new[] { new Vector3(-rr[ring], yy[ring], bb[ring]), new Vector3(rr[ring], yy[ring], bb[ring]), new Vector3(rr[ring], yy[ring], fr[ring]), new Vector3(-rr[ring], yy[ring], fr[ring]) });
+                v.AddRange(new[] { new Vector3(-halfWidths[ring], heights[ring], backs[ring]), new Vector3(halfWidths[ring], heights[ring], backs[ring]), new Vector3(halfWidths[ring], heights[ring], fronts[ring]), new Vector3(-halfWidths[ring], heights[ring], fronts[ring]) });
                 for (int s = 0; s < 4; s++) uv.Add(new Vector2(s / 3f, ring / 2f));
             }
             for (int ring = 0; ring < 2; ring++)
@@ -143,7 +143,7 @@ namespace DoctrineMod
                 { float t = s / 4f; Vector3 a = points[Mathf.Max(0,i-1)], b = points[i], c = points[i+1], d = points[Mathf.Min(points.Length-1,i+2)]; dense.Add(.5f*(2f*b+(-a+c)*t+(2f*a-5f*b+4f*c-d)*t*t+(-a+3f*b-3f*c+d)*t*t*t)); }
                 dense.Add(points[points.Length - 1]); points = dense.ToArray();
             }
-            var v = new List<Vector3>(); var uv = new List<Vector2>(); var t2 = new List<int>();
+            var v = new List<Vector3>(); var uv = new List<Vector2>(); var tris = new List<int>();
             for (int i = 0; i < points.Length; i++)
             {
                 Vector3 axis = (points[Mathf.Min(i + 1, points.Length - 1)] - points[Mathf.Max(0, i - 1)]).normalized;
@@ -155,8 +155,8 @@ namespace DoctrineMod
                 for (int s = 0; s <= sides; s++) { float a = s * Mathf.PI * 2f / sides; v.Add(points[i] + (n * Mathf.Cos(a) + b * Mathf.Sin(a)) * radius * Mathf.Lerp(1f, .6f, i / (float)(points.Length - 1))); uv.Add(new Vector2(s / (float)sides, i / (float)(points.Length - 1))); }
             }
             for (int i = 0; i < points.Length - 1; i++) for (int s = 0; s < sides; s++)
-                { int a = i * (sides + 1) + s; t2.AddRange(new[] { a, a + 1, a + sides + 1, a + 1, a + sides + 2, a + sides + 1 }); }
-            return Mesh("DoctrineCurvedBraid", v, uv, t2);
+                { int a = i * (sides + 1) + s; tris.AddRange(new[] { a, a + 1, a + sides + 1, a + 1, a + sides + 2, a + sides + 1 }); }
+            return Mesh("DoctrineCurvedBraid", v, uv, tris);
         }
         internal static Mesh Panel(Vector3[] front, float thickness = .02f)
         {

@@ -62,13 +62,13 @@ namespace DoctrineMod
                 Vector3 movingPoint = Closest(body.corePosition, previous, owner.corePosition);
                 // Large bodies get extra reach, capped at 2.5 so huge enemies don't stretch it
                 // without limit.
-                float authoredRadius = radius + Mathf.Min(body.radius, 2.5f);
-                bool movingHit = moving && (body.corePosition - movingPoint).sqrMagnitude <= authoredRadius * authoredRadius &&
+                float reach = radius + Mathf.Min(body.radius, 2.5f);
+                bool movingHit = moving && (body.corePosition - movingPoint).sqrMagnitude <= reach * reach &&
                                  Combat.Visible(movingPoint, body.corePosition);
                 bool echoHit = false;
                 if(!movingHit) foreach(Echo echo in echoes)
                 {
-                    if((body.corePosition - echo.point).sqrMagnitude <= authoredRadius * authoredRadius &&
+                    if((body.corePosition - echo.point).sqrMagnitude <= reach * reach &&
                        Combat.Visible(echo.point, body.corePosition)) { echoHit=true; break; }
                 }
                 if(!movingHit && !echoHit) continue;

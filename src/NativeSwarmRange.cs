@@ -30,8 +30,7 @@ public sealed class NativeSwarmRange : MonoBehaviour
         // materials and texture are created below and destroyed in OnDestroy.
         if (!nativeMesh)
         {
-            var handle = Addressables.LoadAssetAsync<GameObject>("RoR2/Base/WardOnLevel/WarbannerWard.prefab");
-            GameObject ward = handle.WaitForCompletion();
+            GameObject ward = Addressables.LoadAssetAsync<GameObject>("RoR2/Base/WardOnLevel/WarbannerWard.prefab").WaitForCompletion();
             // First throws if no child named IndicatorSphere exists, so a renamed asset fails here
             // rather than rendering nothing.
             MeshRenderer wardSphere = ward.GetComponentsInChildren<MeshRenderer>(true).First(static r => r.name == "IndicatorSphere");

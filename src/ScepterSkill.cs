@@ -29,10 +29,10 @@ namespace DoctrineMod
             float cadence = Mathf.Max(.01f, attackSpeed) / Mathf.Max(.01f, Plugin.ShotInterval.Value);
             const float Soft = 4f, Max = 8f;
             // The soft cap is 4 shots per second, or less when 2 divided by the interval is lower.
-            float hard = Mathf.Min(Soft, 2f / Mathf.Max(.01f, Plugin.ShotInterval.Value));
+            float softCap = Mathf.Min(Soft, 2f / Mathf.Max(.01f, Plugin.ShotInterval.Value));
             // Above the soft cap cadence approaches 8 exponentially: with a cap of 4, a raw 8
             // becomes about 4+4*(1-e^-1), near 6.5.
-            if (cadence > hard) cadence = hard + (Max - hard) * (1 - Mathf.Exp(-(cadence - hard) / (Max - hard)));
+            if (cadence > softCap) cadence = softCap + (Max - softCap) * (1 - Mathf.Exp(-(cadence - softCap) / (Max - softCap)));
             return 1 / cadence;
         }
         public override void OnEnter()
@@ -206,8 +206,7 @@ namespace DoctrineMod
         {
             drones = new Transform[3];
             for (int i = 0; i < drones.Length; i++) {
-                GameObject drone = Art.MakeDrone();
-                drones[i] = drone.transform;
+                drones[i] = Art.MakeDrone().transform;
                 drones[i].SetParent(transform, false);
                 drones[i].localScale = Vector3.one * .35f;
             }

@@ -78,14 +78,14 @@ namespace DoctrineMod
                     if(!child)continue;
                     Vector3 a=m.Position(bi), b=m.Position(Array.IndexOf(bones,child));
                     // Thighs 0.18, calves 0.13, both arm bones 0.15.
-                    float r=leg?(name.Contains("thigh")?.18f:.13f):.15f; int mat=0;
+                    float r=leg?(name.Contains("thigh")?.18f:.13f):.15f;
                     // Only left arm bones, with names ending ".l", get the accent material and the
                     // extra trim.
                     bool accented=limb&&name.EndsWith(".l");
                     // The shell is built along local up, so it is turned to point from this bone
                     // toward its child and stretched to their distance.
                     Quaternion rot = Quaternion.FromToRotation(Vector3.up,b-a); float length=(b-a).magnitude;
-                    m.Shape(ModelGeometry.ArmShell(length,r), a, Vector3.one, rot, bi, accented ? 7 : mat);
+                    m.Shape(ModelGeometry.ArmShell(length,r), a, Vector3.one, rot, bi, accented ? 7 : 0);
                     m.Shape(sphere, a,new Vector3(r*.9f,r*.9f,r*.9f),Quaternion.identity,bi,accented?7:0);
                     if(accented)
                     {
@@ -143,10 +143,10 @@ namespace DoctrineMod
             // and 1.
             for(int band=0;band<4;band++)m.Shape(sphere, hand+Vector3.up*Mathf.Lerp(low+.06f,high-.03f,band/3f), new Vector3(.045f,.024f,.045f), Quaternion.identity, grip,1);
             m.Shape(sphere, hand+Vector3.up*handle, new Vector3(.09f,.13f,.09f), Quaternion.identity, grip,2);
-            for(int ring=0;ring<3;ring++)
+            for(int prong=0;prong<3;prong++)
             {
                 // Three prongs sit 120 degrees apart around the staff head.
-                float a=ring*Mathf.PI*2/3;
+                float a=prong*Mathf.PI*2/3;
                 Vector3 r=new Vector3(Mathf.Cos(a),0,Mathf.Sin(a));
                 m.Shape(ModelGeometry.Tube(new[]{hand+Vector3.up*(handle-.1f)+r*.035f,hand+Vector3.up*(handle+.01f)+r*.08f,hand+Vector3.up*(handle+.1f)+r*.05f},.014f,8), Vector3.zero, Vector3.one, Quaternion.identity, grip,1);
             }

@@ -31,21 +31,21 @@ else if(id=="data"){if(!format||size%4!=0||size>1920000)throw new InvalidDataExc
 // RIFF chunks are padded to an even length, so an odd-sized chunk skips one extra byte.
 r.BaseStream.Position=next+(size&1);}
 throw new InvalidDataException("No samples");}}
-internal static bool Play(bool infused,bool healing,Vector3 position,float strength){if(!instance||!instance.ready||!Run.instance||!Plugin.EnableAudio.Value)return false;float nearest=float.PositiveInfinity;foreach(AkAudioListener listener in DoctrineAudio.Listeners())if(listener&&listener.isActiveAndEnabled)nearest=Mathf.Min(nearest,Vector3.Distance(position,listener.transform.position));object sync;
+internal static bool Play(bool infused,bool healing,Vector3 position,float strength){if(!instance||!instance.ready||!Run.instance||!Plugin.EnableAudio.Value)return false;float nearest=float.PositiveInfinity;foreach(AkAudioListener listener in DoctrineAudio.Listeners())if(listener&&listener.isActiveAndEnabled)nearest=Mathf.Min(nearest,Vector3.Distance(position,listener.transform.position));
 // The gain falls linearly from full at 10 units to zero at 65 units. For example, at 37.5 units it
 // is 0.5 × strength. With no active listener, nearest stays at infinity, so the call returns true
 // without starting a voice. Voices are reused round-robin, so the 13th start overwrites the
 // oldest.
-lock(sync=instance.sync){float gain=Mathf.Clamp01((65-nearest)/55)*strength;if(gain<=0)return true;Voice voice=instance.voices[instance.next++%instance.voices.Length];voice.samples=instance.clips[(infused?2:0)+(healing?1:0)];voice.position=0;voice.gain=gain;int active=0;foreach(Voice one in instance.voices)if(one.samples!=null)active++;PeakVoices=Math.Max(PeakVoices,active);Starts++;}return true;}
+lock(instance.sync){float gain=Mathf.Clamp01((65-nearest)/55)*strength;if(gain<=0)return true;Voice voice=instance.voices[instance.next++%instance.voices.Length];voice.samples=instance.clips[(infused?2:0)+(healing?1:0)];voice.position=0;voice.gain=gain;int active=0;foreach(Voice one in instance.voices)if(one.samples!=null)active++;PeakVoices=Math.Max(PeakVoices,active);Starts++;}return true;}
 /// <summary>
 /// The entrance only plays outside a run. It silences all voices and always takes slot 0.
 /// </summary>
-internal static bool PlayEntrance(DoctrinePose owner){if(!instance||!instance.ready||instance.entrance==null||Run.instance||!Plugin.EnableAudio.Value)return false;previewOwner=owner;object sync;lock(sync=instance.sync){foreach(Voice v in instance.voices)v.samples=null;Voice voice=instance.voices[0];voice.samples=instance.entrance;voice.position=0;voice.gain=.8f;Starts++;}return true;}
+internal static bool PlayEntrance(DoctrinePose owner){if(!instance||!instance.ready||instance.entrance==null||Run.instance||!Plugin.EnableAudio.Value)return false;previewOwner=owner;lock(instance.sync){foreach(Voice v in instance.voices)v.samples=null;Voice voice=instance.voices[0];voice.samples=instance.entrance;voice.position=0;voice.gain=.8f;Starts++;}return true;}
 /// <summary>
 /// The strike only sounds for the owner that started the entrance. It takes slot 1 so that it plays
 /// alongside the entrance.
 /// </summary>
-internal static bool PlayStaffStrike(DoctrinePose owner){if(!instance||!instance.ready||instance.staffStrike==null||Run.instance||previewOwner!=owner||!Plugin.EnableAudio.Value)return false;object sync;lock(sync=instance.sync){Voice voice=instance.voices[1];voice.samples=instance.staffStrike;voice.position=0;voice.gain=.9f;Starts++;}return true;}
+internal static bool PlayStaffStrike(DoctrinePose owner){if(!instance||!instance.ready||instance.staffStrike==null||Run.instance||previewOwner!=owner||!Plugin.EnableAudio.Value)return false;lock(instance.sync){Voice voice=instance.voices[1];voice.samples=instance.staffStrike;voice.position=0;voice.gain=.9f;Starts++;}return true;}
 internal static void StopEntrance(DoctrinePose owner){if(previewOwner!=owner)return;previewOwner=null;if(instance&&!Run.instance)lock(instance.sync)foreach(Voice v in instance.voices)if(v!=null)v.samples=null;}
 /// <summary>
 /// The poll runs every 0.05 s of unscaled time, so it still runs while the game is paused. When
