@@ -576,11 +576,11 @@ namespace DoctrineMod
         {
             if (!Ready()) { Clear(); return; }
             // With infusion ready every allied player is marked; otherwise only the aimed target.
-            bool heal = Infusion.Ready(owner);
-            empowered = heal;
+            bool infused = Infusion.Ready(owner);
+            empowered = infused;
             if (!nativePrefab) nativePrefab = LegacyResourcesAPI.Load<GameObject>("Prefabs/WoodSpriteIndicator");
             if (!nativePrefab) return;
-            CharacterBody target = heal ? null : DroneEquipmentActions.NormalTarget(owner, owner.inputBank.GetAimRay());
+            CharacterBody target = infused ? null : DroneEquipmentActions.NormalTarget(owner, owner.inputBank.GetAimRay());
             remove.Clear();
             // Every tracked body starts out marked for removal and is struck off when still valid
             // this frame.
@@ -589,7 +589,7 @@ namespace DoctrineMod
             foreach (CharacterBody body in CharacterBody.readOnlyInstancesList)
             {
                 if (!body || body == owner || !body.healthComponent || !body.healthComponent.alive || !Combat.Allied(owner, body)) continue;
-                if (heal && !body.isPlayerControlled || !heal && body != target) continue;
+                if (infused && !body.isPlayerControlled || !infused && body != target) continue;
                 remove.Remove(body);
                 // Indicators are reused per body to avoid respawning visuals each frame.
                 if (!indicators.TryGetValue(body, out Indicator indicator)) { indicator = new Indicator(owner.gameObject, nativePrefab); indicators.Add(body, indicator); }
@@ -597,7 +597,7 @@ namespace DoctrineMod
                 GameObject sprite = indicator.visualizerInstance;
                 // The visual may not exist yet until the indicator is first shown.
                 if (!sprite) continue;
-                Color color = heal
+                Color color = infused
                     ? new Color(1f, .15f, .65f, .8f + .2f * Mathf.Sin(Time.unscaledTime * 5f))
                     : new Color(1f, .8f, .3f, body == target ? 1f : .48f);
                 foreach (SpriteRenderer renderer in sprite.GetComponentsInChildren<SpriteRenderer>(true))
